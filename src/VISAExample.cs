@@ -543,16 +543,24 @@ namespace VISAExample
                     System.Windows.Forms.MessageBox.Show("Incorrect address; check address", "VISAExample");
                     ioType.Text = "GPIB0::3";
                     ioType.Refresh();
+                    if (Globls.connected == true)
+                    {
+                        Globls.errorStatus = visa32.viClose(Globls.vi);
+                        Globls.errorStatus = visa32.viClose(Globls.videfaultRM);
+                    }
                     Globls.connected = false;
                     return false;
                 }
 
-				// A repeat Select Address closes the previous instrument session before opening a
-				// new one.
+				// A repeat Select Address closes the previous instrument session and resource
+				// manager before opening new ones.
 				if (Globls.connected == true)
-
+				{
 				//If it was connected the first time, close it.
                       Globls.errorStatus = visa32.viClose(Globls.vi);
+
+                      Globls.errorStatus = visa32.viClose(Globls.videfaultRM);
+				}
 
 
 				//Initialize VISA
@@ -565,6 +573,7 @@ namespace VISAExample
 
             if(Globls.errorStatus < 0)
            {
+                 Globls.errorStatus = visa32.viClose(Globls.videfaultRM);
                  System.Windows.Forms.MessageBox.Show("Unable to Open port; check address","VISAExample");
                  ioType.Text = "GPIB0::3";
                  ioType.Refresh();
@@ -590,6 +599,8 @@ namespace VISAExample
             }
             else
             {
+                Globls.errorStatus = visa32.viClose(Globls.vi);
+                Globls.errorStatus = visa32.viClose(Globls.videfaultRM);
                 System.Windows.Forms.MessageBox.Show("Incorrect instrument addressed; use the correct address.", "VISAExample");
                 ioType.Text = "GPIB0::3";
                 ioType.Refresh();
