@@ -738,7 +738,7 @@ namespace VISAExample
 
                 errnum = Convert.ToInt16(retVal.Substring(0, retVal.IndexOf(",")));
 
-                retVal = retVal.Substring(retVal.IndexOf(",") + 1, retVal.Length - Convert.ToInt16(retVal.IndexOf(",")) - 1);
+                retVal = retVal.Substring(retVal.IndexOf(",") + 1, retVal.Length - retVal.IndexOf(",") - 1);
 
                // Each SYSTem:ERRor? read removes one queue entry, so the loop drains the queue
                // until the instrument answers 0.
@@ -758,7 +758,7 @@ namespace VISAExample
                     retVal = GetData();
                     errnum = Convert.ToInt16(retVal.Substring(0, retVal.IndexOf(",")));
 
-                    retVal = retVal.Substring(retVal.IndexOf(",") + 1, retVal.Length - Convert.ToInt16(retVal.IndexOf(",")) - 1);
+                    retVal = retVal.Substring(retVal.IndexOf(",") + 1, retVal.Length - retVal.IndexOf(",") - 1);
                    
                    first_error = true;
 
